@@ -6,6 +6,7 @@ using System.Threading;
 using System.IO.Ports;
 using System.Management;
 using System.Windows.Forms;
+using FTD2XX_NET;
 
 namespace SelsaVel
 {
