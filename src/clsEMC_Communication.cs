@@ -109,11 +109,11 @@ namespace SelsaVel
                             }
                         }
                     }
-                }
-                else
-                {
-                    System.Windows.Forms.MessageBox.Show("Wrong FTDI Chip found! (" + DeviceList[0].ID + ")");
-                    return false;
+                    else
+                    {
+                        System.Windows.Forms.MessageBox.Show("Wrong FTDI Chip found! (" + DeviceList[0].ID + ")");
+                        return false;
+                    }
                 }
                 return true;
             }

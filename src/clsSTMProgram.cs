@@ -74,7 +74,7 @@ namespace SelsaVel
                 byte[] ProgBuffer = (byte[])e.Argument;       // Programmteil-Bytes aus File holen
                 j = 0;
 
-                if (EMC.SerialNo.StartsWith("HELIOS"))
+                if (EMC.SerialNo.StartsWith("RENNEREN"))
                 {
                     txLoc = Prepare(BgW);
                     if (txLoc != "OK")

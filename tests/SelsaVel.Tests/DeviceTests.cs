@@ -1,3 +1,6 @@
+using System.IO;
+using System.Threading;
+using System.Windows.Forms;
 using FTD2XX_NET;
 using Xunit;
 
@@ -43,6 +46,38 @@ namespace SelsaVel.Tests
             Assert.Equal(0x79, lEMC.SendCommand(new byte[] { 0x7F }, 1, 1)[0]);
             lEMC.ResetRunRTS();
             Assert.Equal(0x7F, lEMC.SendCommand(new byte[] { 0x7F }, 1, 1)[0]);
+        }
+
+        [Fact]
+        public void FirmwareUpdateWritesTheFlash()
+        {
+            clsEMC_Communication lEMC = Connect();
+            clsSTMProgram lSTM = new clsSTMProgram(lEMC);
+            byte[] lFile = new byte[1000];
+            for (int i = 0; i < lFile.Length; i++) lFile[i] = (byte)(i * 7 + 1);
+            string lPath = Path.GetTempFileName();
+            File.WriteAllBytes(lPath, lFile);
+            long lLength;
+            byte[] lBuffer = frmMain.ReadFirmware(lPath, out lLength);
+            File.Delete(lPath);
+
+            ToolStripProgressBar lBar = new ToolStripProgressBar();
+            ToolStripStatusLabel lLabel = new ToolStripStatusLabel();
+            // The controls put Mono's WindowsFormsSynchronizationContext here, which posts to the
+            // thread of the process's first control; with no message loop, report on pool threads.
+            SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
+            lSTM.Program(lBuffer, lLength, lBar, lLabel);
+            for (int i = 0; i < 300 && lSTM.UpdateInAction; i++) Thread.Sleep(100);
+            Assert.False(lSTM.UpdateInAction);
+
+            byte[] lFlash = FTDI.ReadFlash();
+            byte[] lExpected = new byte[lFlash.Length];
+            for (int i = 0; i < lExpected.Length; i++) lExpected[i] = 0xFF;
+            lFile.CopyTo(lExpected, 0);
+            Assert.Equal(lExpected, lFlash);
+            string lAnswer;
+            Assert.True(lEMC.SendCommand("ABC", out lAnswer));
+            Assert.Equal("ABC", lAnswer);
         }
     }
 }
