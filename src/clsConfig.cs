@@ -46,8 +46,8 @@ namespace SelsaVel
 					xDoc.Load(pFilename);
 
 					#region Check XMLHeader and ApplicationID
-					// The root element must be named exactly AppSettings. SetSetting relies on it
-					// being present.
+					// The root element must be named exactly AppSettings. Without it SetSetting
+					// writes nothing.
 					XmlNode lNode = xDoc.SelectSingleNode("AppSettings");
 
 					// appsettings found?
@@ -157,6 +157,11 @@ namespace SelsaVel
 				// Missing section, topic and item nodes are created in turn, so any level that is
 				// absent gets added.
 				StartNode = xDoc.SelectSingleNode("AppSettings");
+				if (StartNode == null)
+				{
+					ShowError(1);
+					return;
+				}
 
 				// look for section node
 				lNode = StartNode.SelectSingleNode(pSection);	
@@ -221,9 +226,8 @@ namespace SelsaVel
 			XmlNode lNode = xDoc.SelectSingleNode("AppSettings/" + pSection + "/" + pTopic + "/" + pItem);
 			if (lNode != null)
 			{
-				// The node is removed in memory only. The file on disk changes at the next
-				// SetSetting, which saves the whole document.
 				lNode.ParentNode.RemoveChild(lNode);	
+				xDoc.Save(mFilename);
 			}
 		}
 

@@ -98,6 +98,12 @@ namespace SelsaVel
 		{
 			bool lRetVal = true;
 			ErrorProvider lErrProvider = AssignErrorProvider(pTextBox);
+			// An empty box passes when pNullAllowed is set.
+			if (pNullAllowed && pTextBox.Text.Length == 0)
+			{
+				lErrProvider.SetError(pTextBox, "");
+				return true;
+			}
 			try
 			{
 				// The range check is inclusive on both ends. Non-numeric text and values that
@@ -167,7 +173,7 @@ namespace SelsaVel
 			{
 				if (lMonth == 2 )
 				{
-					if (lDay < 1 || lDay > 29)
+					if (lDay < 1 || lDay > (DateTime.IsLeapYear(lYear) ? 29 : 28))
 						return false;
 				}
 				else
@@ -228,7 +234,7 @@ namespace SelsaVel
 			{
 				if (lMonth == 2 )
 				{
-					if (lDay < 1 || lDay > 29)
+					if (lDay < 1 || lDay > (DateTime.IsLeapYear(lYear) ? 29 : 28))
 						return false;
 				}
 				else
@@ -268,6 +274,12 @@ namespace SelsaVel
 		{
 			bool lRetVal = true;
 			ErrorProvider lErrProvider = AssignErrorProvider(pTextBox);
+			// An empty box passes when pNullAllowed is set.
+			if (pNullAllowed && pTextBox.Text.Length == 0)
+			{
+				lErrProvider.SetError(pTextBox, "");
+				return true;
+			}
 			try
 			{
 				double lRetval = 0;

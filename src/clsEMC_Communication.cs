@@ -46,9 +46,8 @@ namespace SelsaVel
             {
 
                 lRes = ModController.GetNumberOfDevices(ref lCount);
-                // A status cast to 0 is FT_OK. When the count call fails, both checks are skipped
-                // and the device list is read anyway.
-                if ((int)(lRes) == 0 && lCount == 0)
+                // A status cast to 0 is FT_OK. A failed count call counts as no chip found.
+                if ((int)(lRes) != 0 || lCount == 0)
                 {
                     System.Windows.Forms.MessageBox.Show("No FTDI Chip found");
                     return false;
@@ -115,7 +114,7 @@ namespace SelsaVel
                         return false;
                     }
                 }
-                return true;
+                return false;
             }
             catch (ManagementException e)
             {
@@ -335,7 +334,7 @@ namespace SelsaVel
                     ModController.SetRTS(false);
                     if (lRes == FTDI.FT_STATUS.FT_OK)
                     {
-                        BootMode = true;
+                        BootMode = false;
                     }
                 }
                 else System.Windows.Forms.MessageBox.Show("Error Setting Normalmode!");
@@ -459,8 +458,7 @@ namespace SelsaVel
                     {
                         Debug.WriteLine("New Write!");
                         // On a failed write, the port is reconfigured once and the write retried
-                        // once. A second failure leaves the method returning true with an empty
-                        // answer.
+                        // once. A second failure returns false.
                         CheckModControllerConnected();
                         lRes = ModController.Write(bef, bef.Length, ref BytesWritten);
                         Debug.WriteLine("Command2: " + bef + " " + BytesWritten.ToString());
@@ -494,6 +492,7 @@ namespace SelsaVel
                         answer = answer.Replace("\r", "");
 
                     }
+                    else return false;
                 }
                 else
                 {
@@ -575,6 +574,7 @@ namespace SelsaVel
                         } while (!answer.EndsWith("\r") && !TOut);
                         Debug.WriteLine("Answer: " + answer);
                     }
+                    else return false;
                 }
                 else
                 {

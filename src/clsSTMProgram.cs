@@ -153,12 +153,13 @@ namespace SelsaVel
                 bAnswBuffer = EMC.SendCommand(buf1, 2, 1, 300);
                 if (bAnswBuffer[0] != 0x79) MessageBox.Show("GO Command failed!");
 
-                int addr = 0;
+                int addr = 0x08000000;              // the new program starts at the flash base
                 buf1[0] = (byte)(addr >> 24);         // upper 8 bits
                 buf1[1] = (byte)(addr >> 16);
                 buf1[2] = (byte)(addr >> 8);
                 buf1[3] = (byte)addr;                 // lowest 8 bits
                 buf1[4] = (byte)(buf1[0] ^ buf1[1] ^ buf1[2] ^ buf1[3]);
+                bAnswBuffer = EMC.SendCommand(buf1, 5, 1, 300);
                 if (bAnswBuffer[0] != 0x79) MessageBox.Show("GO Address Command failed!");
 
                 EMC.ResetRun();
@@ -194,11 +195,11 @@ namespace SelsaVel
                     Thread.Sleep(500);
 
                     bAnswBuffer = EMC.SendCommand(buf1, 1, 1, 300);
-                    // i counts retries: after the sixth failed answer i reaches 5, which is
+                    // i counts retries: the sixth failed answer ends the loop with i at 6, which is
                     // reported as no sync.
                     if (bAnswBuffer[0] != 0x79 && bAnswBuffer[0] != 0x1F && (i++ < 5)) continue; else break;
                 } while (true);
-                if (i >= 5)
+                if (i > 5)
                 {
                     EMC.ResetRun();
                     ret = "No synchronization with CPU possible!";

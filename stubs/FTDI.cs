@@ -45,8 +45,10 @@ namespace FTD2XX_NET
         static int mPhase;                           // bootloader: 0 = command, else the command whose data follow
         static int mAddress;
         static List<byte> mIn = new List<byte>();
+        static byte mParity;                         // framing set by SetDataCharacteristics: 0 none, 2 even
+        static FTDI mOwner;                          // the one handle that has the chip open
 
-        bool mOpen = false;
+        bool mOpen { get { return mOwner == this; } }
 
         static FTDI() { PlugInFreshChip(); }
 
@@ -64,6 +66,8 @@ namespace FTD2XX_NET
             mCbus1 = false;
             mStm = Stm.Program;
             mRx.Clear();
+            mParity = 0;
+            mOwner = null;
             for (int i = 0; i < mFlash.Length; i++) mFlash[i] = 0xFF;
         }
 
@@ -94,13 +98,14 @@ namespace FTD2XX_NET
         public FT_STATUS OpenBySerialNumber(string serialnumber)
         {
             if (serialnumber != mEeprom.SerialNumber) return FT_STATUS.FT_DEVICE_NOT_FOUND;
-            mOpen = true;
+            if (mOwner != null && mOwner != this) return FT_STATUS.FT_DEVICE_NOT_OPENED;
+            mOwner = this;
             return FT_STATUS.FT_OK;
         }
 
         public FT_STATUS Close()
         {
-            mOpen = false;
+            if (mOpen) mOwner = null;
             return FT_STATUS.FT_OK;
         }
 
@@ -136,7 +141,11 @@ namespace FTD2XX_NET
         public FT_STATUS Rescan() { return FT_STATUS.FT_OK; }
         public FT_STATUS ResetPort() { return Status(); }
         public FT_STATUS SetBaudRate(uint baudrate) { return Status(); }
-        public FT_STATUS SetDataCharacteristics(byte databits, byte stopbits, byte parity) { return Status(); }
+        public FT_STATUS SetDataCharacteristics(byte databits, byte stopbits, byte parity)
+        {
+            if (mOpen) mParity = parity;
+            return Status();
+        }
         public FT_STATUS SetFlowControl(ushort flowcontrol, byte xon, byte xoff) { return Status(); }
         public FT_STATUS SetTimeouts(uint readtimeout, uint writetimeout) { return Status(); }
         public FT_STATUS SetLatency(byte latency) { return Status(); }
@@ -193,6 +202,8 @@ namespace FTD2XX_NET
             if (!mOpen) return Status();
             for (int i = 0; i < numbytestowrite; i++)
             {
+                // The bootloader takes even parity, the program none; a byte in other framing is lost.
+                if (mParity != (mStm == Stm.Bootloader ? 2 : 0)) continue;
                 if (mStm == Stm.Program) mRx.Enqueue(databuffer[i]);    // its program echoes
                 else if (mStm == Stm.Bootloader) Bootloader(databuffer[i]);
             }
@@ -245,8 +256,7 @@ namespace FTD2XX_NET
                 if (!lOk) mRx.Enqueue(NACK);
                 else if (lCmd == 0x01) Answer(ACK, 0x31, 0x00, 0x00, ACK);
                 else if (lCmd == 0x02) Answer(ACK, 0x01, 0x04, 0x10, ACK);
-                else if (lCmd == 0x21) mRx.Enqueue(ACK);
-                else if (lCmd == 0x43 || lCmd == 0x31) { mPhase = lCmd; mRx.Enqueue(ACK); }
+                else if (lCmd == 0x43 || lCmd == 0x31 || lCmd == 0x21) { mPhase = lCmd; mRx.Enqueue(ACK); }
                 else mRx.Enqueue(NACK);
             }
             else if (mPhase == 0x43)
@@ -255,6 +265,14 @@ namespace FTD2XX_NET
                 bool lOk = mIn[0] == 0xFF && mIn[1] == 0x00;
                 if (lOk) for (int i = 0; i < mFlash.Length; i++) mFlash[i] = 0xFF;
                 EndPhase(0, lOk);
+            }
+            else if (mPhase == 0x21)    // Go: the program starts at an address in the flash
+            {
+                if (mIn.Count < 5) return;
+                int lAddress = (mIn[0] << 24 | mIn[1] << 16 | mIn[2] << 8 | mIn[3]) - mFlashBase;
+                bool lOk = Xor(5) == 0 && lAddress >= 0 && lAddress < mFlash.Length;
+                EndPhase(0, lOk);
+                if (lOk) mStm = Stm.Program;
             }
             else if (mPhase == 0x31)
             {

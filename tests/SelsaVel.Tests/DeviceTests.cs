@@ -25,6 +25,8 @@ namespace SelsaVel.Tests
             FTDI.PlugInFreshChip();
             Assert.False(new clsEMC_Communication().CheckModControllerConnected());
             Assert.Equal("RENNEREN_001", Connect().SerialNo);
+            // The connection holds the chip, so a second handle cannot open it.
+            Assert.False(new clsEMC_Communication().ProgramFT230X());
         }
 
         [Fact]
@@ -36,6 +38,11 @@ namespace SelsaVel.Tests
             Assert.Equal("ABC", lAnswer);
             Assert.True(lEMC.SendCommand("ABC", out lAnswer, 1000));
             Assert.Equal("ABC\r", lAnswer);
+            FTDI.PlugInFreshChip();     // another module in its place: the write fails twice
+            Assert.False(lEMC.SendCommand("ABC", out lAnswer));
+            lEMC = Connect();
+            FTDI.PlugInFreshChip();
+            Assert.False(lEMC.SendCommand("ABC", out lAnswer, 1000));
         }
 
         [Fact]
@@ -44,6 +51,10 @@ namespace SelsaVel.Tests
             clsEMC_Communication lEMC = Connect();
             lEMC.ResetBoot(0);
             Assert.Equal(0x79, lEMC.SendCommand(new byte[] { 0x7F }, 1, 1)[0]);
+            lEMC.ResetRun();
+            Assert.True(lEMC.CheckModControllerConnected());
+            Assert.Equal(0x7F, lEMC.SendCommand(new byte[] { 0x7F }, 1, 1)[0]);
+            lEMC.ResetBoot(0);
             lEMC.ResetRunRTS();
             Assert.Equal(0x7F, lEMC.SendCommand(new byte[] { 0x7F }, 1, 1)[0]);
         }

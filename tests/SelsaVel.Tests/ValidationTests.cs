@@ -39,6 +39,12 @@ namespace SelsaVel.Tests
             lBox.Text = "x";
             Assert.False(clsDefault.CheckNumericInteger(lBox, 1, 10, false));
             Assert.False(clsDefault.CheckNumericDouble(lBox, 1, 10, false));
+            lBox.Text = "";
+            Assert.False(clsDefault.CheckNumericInteger(lBox, 1, 10, false));
+            Assert.False(clsDefault.CheckNumericDouble(lBox, 1, 10, false));
+            Assert.True(clsDefault.CheckNumericInteger(lBox, 1, 10, true));
+            Assert.True(clsDefault.CheckNumericDouble(lBox, 1, 10, true));
+            Assert.Equal("", Mark(lBox));
         }
 
         [Fact]
