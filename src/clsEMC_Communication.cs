@@ -46,14 +46,14 @@ namespace SelsaVel
             {
 
                 lRes = ModController.GetNumberOfDevices(ref lCount);
-                // A status cast to 0 is FT_OK. A failed count call counts as no chip found.
-                if ((int)(lRes) != 0 || lCount == 0)
+                // A failed count call counts as no chip found.
+                if (lRes != FTDI.FT_STATUS.FT_OK || lCount == 0)
                 {
                     System.Windows.Forms.MessageBox.Show("No FTDI Chip found");
                     return false;
                 }
 
-                if ((int)(lRes) == 0 && lCount > 1)
+                if (lRes == FTDI.FT_STATUS.FT_OK && lCount > 1)
                 {
                     System.Windows.Forms.MessageBox.Show("More than 1 FTDI chip found");
                     return false;
@@ -145,7 +145,7 @@ namespace SelsaVel
                     {
                         FTDI.FT_DEVICE_INFO_NODE[] DeviceList = new FTDI.FT_DEVICE_INFO_NODE[lCount];
                         lRes = ModController.GetDeviceList(DeviceList);
-                        if ((int)(lRes) == 0)
+                        if (lRes == FTDI.FT_STATUS.FT_OK)
                         {
                             if (DeviceList != null)
                             {
@@ -181,7 +181,7 @@ namespace SelsaVel
                 mvSerialNumber = "";
 
                 lRes = ModController.GetNumberOfDevices(ref numDevices);
-                if ((int)(lRes) == 0 && numDevices != 0)
+                if (lRes == FTDI.FT_STATUS.FT_OK && numDevices != 0)
                 {
                     FTDI.FT_DEVICE_INFO_NODE[] DeviceList = new FTDI.FT_DEVICE_INFO_NODE[numDevices];
                     lRes = ModController.GetDeviceList(DeviceList);
@@ -193,7 +193,7 @@ namespace SelsaVel
                         {
                             if (DeviceList[lcount].ID == 0x04036015 && DeviceList[lcount].SerialNumber.StartsWith("RENNEREN"))
                             {
-                                mvSerialNumber = (string)DeviceList[lcount].SerialNumber;
+                                mvSerialNumber = DeviceList[lcount].SerialNumber;
                                 break;
                             }
                         }
@@ -466,20 +466,20 @@ namespace SelsaVel
                     timo = Environment.TickCount;
                     TOut = false;
 
-                    if ((int)(lRes) == 0 &&  BytesWritten == bef.Length)
+                    if (lRes == FTDI.FT_STATUS.FT_OK &&  BytesWritten == bef.Length)
                     {
                         do
                         {
                             BytesReceived = 0;
                             lRes = ModController.GetRxBytesAvailable(ref BytesReceived);
                             Debug.WriteLine("Wait: " + BytesReceived.ToString());
-                            if ((int)(lRes) == 0 && BytesReceived != 0)
+                            if (lRes == FTDI.FT_STATUS.FT_OK && BytesReceived != 0)
                             {
                                 
                                 // BytesWritten is reused here as the count of bytes actually read.
                                 // Partial reads are dropped.
                                 lRes = ModController.Read(out instr, BytesReceived, ref BytesWritten);
-                                if ((int)(lRes) == 0 && BytesReceived == BytesWritten)
+                                if (lRes == FTDI.FT_STATUS.FT_OK && BytesReceived == BytesWritten)
                                 {
                                     answer += instr;
                                     instr = "";
@@ -552,18 +552,18 @@ namespace SelsaVel
                     timo = Environment.TickCount;
                     TOut = false;
 
-                    if ((int)(lRes) == 0 && BytesWritten == bef.Length)
+                    if (lRes == FTDI.FT_STATUS.FT_OK && BytesWritten == bef.Length)
                     {
                         do
                         {
                             BytesReceived = 0;
                             lRes = ModController.GetRxBytesAvailable(ref BytesReceived);
                             Debug.WriteLine("Wait: " + BytesReceived.ToString());
-                            if ((int)(lRes) == 0 && BytesReceived != 0)
+                            if (lRes == FTDI.FT_STATUS.FT_OK && BytesReceived != 0)
                             {
 
                                 lRes = ModController.Read(out instr, BytesReceived, ref BytesWritten);
-                                if ((int)(lRes) == 0 && BytesReceived == BytesWritten)
+                                if (lRes == FTDI.FT_STATUS.FT_OK && BytesReceived == BytesWritten)
                                 {
                                     answer += instr;
                                     instr = "";
@@ -617,14 +617,14 @@ namespace SelsaVel
                     ModController.Purge(2);
                     ModController.Purge(1);
                     lRes = ModController.Write(bef, beflen, ref sWritten);
-                    if ((int)lRes == 0 && sWritten == beflen)
+                    if (lRes == FTDI.FT_STATUS.FT_OK && sWritten == beflen)
                     {
                         rWritten = 0;
                         do
                         {
                             lRes = ModController.GetRxBytesAvailable(ref rWritten);
-                        }while(rWritten<anslen && (int)lRes==0 && ((DateTime.Now.Ticks - timek) < 30000000));
-                        if ((int)lRes == 0 && rWritten>=anslen)
+                        }while(rWritten<anslen && lRes == FTDI.FT_STATUS.FT_OK && ((DateTime.Now.Ticks - timek) < 30000000));
+                        if (lRes == FTDI.FT_STATUS.FT_OK && rWritten>=anslen)
                         {
                             lRes = ModController.Read(answer, anslen,ref rWritten);
                         }
@@ -661,14 +661,14 @@ namespace SelsaVel
                     ModController.Purge(2);
                     ModController.Purge(1);
                     lRes = ModController.Write(bef, beflen, ref sWritten);
-                    if ((int)lRes == 0 && sWritten == beflen)
+                    if (lRes == FTDI.FT_STATUS.FT_OK && sWritten == beflen)
                     {
                         rWritten = 0;
                         do
                         {
                             lRes = ModController.GetRxBytesAvailable(ref rWritten);
-                        } while (rWritten < anslen && (int)lRes == 0 && ((DateTime.Now.Ticks - timek) < (timout*10000)));
-                        if ((int)lRes == 0 && rWritten >= anslen)
+                        } while (rWritten < anslen && lRes == FTDI.FT_STATUS.FT_OK && ((DateTime.Now.Ticks - timek) < (timout*10000)));
+                        if (lRes == FTDI.FT_STATUS.FT_OK && rWritten >= anslen)
                         {
                             lRes = ModController.Read(answer, anslen, ref rWritten);
                         }
