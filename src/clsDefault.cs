@@ -71,7 +71,7 @@ namespace SelsaVel
 			bool lRetVal = true;
 			try
 			{
-				int lVal = Convert.ToInt32(instr);
+				Convert.ToInt32(instr);
 			}
 			catch
 			{
@@ -85,7 +85,7 @@ namespace SelsaVel
 			bool lRetVal = true;
 			try
 			{
-				double lVal = Convert.ToDouble(instr);
+				Convert.ToDouble(instr);
 			}
 			catch
 			{
@@ -373,8 +373,7 @@ namespace SelsaVel
 				{
 					// Only the exact text "True" reads as true, matching what SetRegSetting
 					// writes. "true" or "1" read as false.
-					bool lretval = (lReturnVal == "True");
-					return lretval;
+					return lReturnVal == "True";
 				}
 			}
 			catch

@@ -40,7 +40,6 @@ namespace SelsaVel
         {
             FTDI.FT_STATUS lRes = FTDI.FT_STATUS.FT_OK;
             uint lCount = 0;
-            FTDI.FT232R_EEPROM_STRUCTURE ee = new FTDI.FT232R_EEPROM_STRUCTURE();
             FTDI.FT_XSERIES_EEPROM_STRUCTURE eex = new FTDI.FT_XSERIES_EEPROM_STRUCTURE();
             try
             {
@@ -133,7 +132,6 @@ namespace SelsaVel
             uint lCount = 0;
             FTDI.FT_STATUS lRes = FTDI.FT_STATUS.FT_OK;
  
-            int step = 0;
             int intl = 0;
             do
             {
@@ -606,7 +604,6 @@ namespace SelsaVel
                 long timek;
                 UInt32 sWritten = 0;
                 UInt32 rWritten = 0;
-                int i = 0;
 
                 if (!ControllerOK)
                     CheckModControllerConnected();
@@ -651,7 +648,6 @@ namespace SelsaVel
                 long timek;
                 UInt32 sWritten = 0;
                 UInt32 rWritten = 0;
-                int i = 0;
 
                 if (!ControllerOK)
                     CheckModControllerConnected();

@@ -53,9 +53,6 @@ namespace SelsaVel
             if ((string)e.UserState != "MAXMAXMAX")
             {
                 PBLoc.Value = e.ProgressPercentage;
-                int Proz;
-                if (PBLoc.Value > 0 && PBLoc.Maximum > 0)
-                    Proz = PBLoc.Value / PBLoc.Maximum * 100; else Proz = 0;
                 txLoc.Text = (string)e.UserState;
             }
             else PBLoc.Maximum = e.ProgressPercentage;
@@ -176,7 +173,6 @@ namespace SelsaVel
         {
             string ret = "OK";
             int i;
-            System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
             byte[] buf1 = new byte[1];
             byte[] buf2 = new byte[2];
             byte[] bAnswBuffer = new Byte[512];

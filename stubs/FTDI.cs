@@ -19,8 +19,6 @@ namespace FTD2XX_NET
             public string Description;
         }
 
-        public class FT232R_EEPROM_STRUCTURE { }
-
         public class FT_XSERIES_EEPROM_STRUCTURE
         {
             public byte Cbus0, Cbus1, Cbus3, IsVCP;
