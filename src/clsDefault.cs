@@ -282,12 +282,12 @@ namespace SelsaVel
 			}
 			try
 			{
-				double lRetval = 0;
+				double lVal = 0;
 				// The null provider means the current culture's decimal separator is used.
 				// Thousands separators and exponents are rejected. When parsing fails, lRetVal is
-				// already false even though lRetval stays 0.
-				lRetVal = double.TryParse(pTextBox.Text, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, null, out lRetval);
-				if (lRetval < pMinimumValue || lRetval > pMaximumValue)
+				// already false even though lVal stays 0.
+				lRetVal = double.TryParse(pTextBox.Text, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, null, out lVal);
+				if (lVal < pMinimumValue || lVal > pMaximumValue)
 					lRetVal = false;
 			}
 			catch

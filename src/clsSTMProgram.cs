@@ -64,7 +64,7 @@ namespace SelsaVel
             byte[] buf1 = new byte[270];
             bool error = false;
             byte[] bAnswBuffer = new Byte[512];
-            string txLoc;
+            string result;
             try
             {
                 BgW.ReportProgress(0, "Connecting ...");
@@ -73,17 +73,17 @@ namespace SelsaVel
 
                 if (EMC.SerialNo.StartsWith("RENNEREN"))
                 {
-                    txLoc = Prepare(BgW);
-                    if (txLoc != "OK")
+                    result = Prepare(BgW);
+                    if (result != "OK")
                     {
-                        MessageBox.Show(txLoc);
+                        MessageBox.Show(result);
                         BgW.ReportProgress(0, "");
                         EMC.ResetRun(); return;
                     }
-                    txLoc = Erase(BgW);
-                    if (txLoc != "OK")
+                    result = Erase(BgW);
+                    if (result != "OK")
                     {
-                        MessageBox.Show(txLoc);
+                        MessageBox.Show(result);
                         BgW.ReportProgress(0, "");
                         EMC.ResetRun(); return;
                     }
