@@ -52,7 +52,7 @@ namespace SelsaVel
                     return false;
                 }
 
-                if (lRes == FTDI.FT_STATUS.FT_OK && lCount > 1)
+                if (lCount > 1)
                 {
                     System.Windows.Forms.MessageBox.Show("More than 1 FTDI chip found");
                     return false;
