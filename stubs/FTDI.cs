@@ -264,19 +264,13 @@ namespace FTD2XX_NET
                 if (lOk) for (int i = 0; i < mFlash.Length; i++) mFlash[i] = 0xFF;
                 EndPhase(0, lOk);
             }
-            else if (mPhase == 0x21)    // Go: the program starts at an address in the flash
-            {
-                if (mIn.Count < 5) return;
-                int lAddress = (mIn[0] << 24 | mIn[1] << 16 | mIn[2] << 8 | mIn[3]) - mFlashBase;
-                bool lOk = Xor(5) == 0 && lAddress >= 0 && lAddress < mFlash.Length;
-                EndPhase(0, lOk);
-                if (lOk) mStm = Stm.Program;
-            }
-            else if (mPhase == 0x31)
+            else if (mPhase == 0x21 || mPhase == 0x31)  // Go or Write Memory: an address in the flash
             {
                 if (mIn.Count < 5) return;
                 mAddress = (mIn[0] << 24 | mIn[1] << 16 | mIn[2] << 8 | mIn[3]) - mFlashBase;
-                EndPhase(0x131, Xor(5) == 0 && mAddress >= 0 && mAddress < mFlash.Length);
+                bool lOk = Xor(5) == 0 && mAddress >= 0 && mAddress < mFlash.Length;
+                if (lOk && mPhase == 0x21) mStm = Stm.Program;  // Go: the program starts there
+                EndPhase(mPhase == 0x31 ? 0x131 : 0, lOk);
             }
             else    // 0x131: N-1, N data bytes, XOR of all
             {
